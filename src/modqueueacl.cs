@@ -183,6 +183,7 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 			canPeek = entry.canRead();
 			canPush = entry.canWrite();
 			canPurge = entry.canPurge();
+			canPop = entry.canPop();
 		}
 
 	    	public virtual nChannelACLEntry setPermissions(nChannelACLEntry aclEntry)

@@ -99,6 +99,14 @@ public class modqueueacltests
 	}
 
 	[Fact]
+	public void permissionsNotNamedStayAsTheyWere()
+	{
+		Realm r = realm();
+		run(r.listen(0), "/orders/eu", "+push");
+		Assert.True(r.getACL("/orders/eu").find("alice@h").canPop());
+	}
+
+	[Fact]
 	public void queueWithNoEntryForTheUserPrintsTheErrorAndChangesNothing()
 	{
 		Realm r = realm();
