@@ -8,7 +8,7 @@ using com.lanritro.nirvana.nAdminAPI.apps;
 using stubs;
 using Xunit;
 
-// Each test runs the tool against its own stand-in realm; they swap Console.Out, so they stay in one class and run one at a time.
+// The tests run the tool against stand-in realms of their own and swap Console.Out, so they stay in one class and run one at a time.
 public class modqueueacltests
 {
 	private static readonly String[] lines =
