@@ -53,6 +53,8 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 				if(node.isAuthorised() == false)
 				{
 					Console.WriteLine("User not authorised on this node " + realm);
+					node.close();
+					Environment.ExitCode = 1;
 					return;
 				}
 
@@ -66,6 +68,8 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 			catch (Exception e)
 			{
 				Console.WriteLine(e.Message);
+				if (node != null) node.close();
+				Environment.ExitCode = 1;
 				return ;
 			}
 		}
@@ -354,7 +358,7 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 		private static void Main(String[] args)
 		{
 			new modqueueacl(args);
-			System.Environment.Exit(0);
+			System.Environment.Exit(System.Environment.ExitCode);
 		}
 
 
