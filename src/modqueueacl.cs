@@ -105,15 +105,15 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 		}
 
 
-		private void searchNodes(System.Collections.IEnumerator enum1)
+		private void searchNodes(System.Collections.IEnumerator nodes)
 		{
-			while (enum1.MoveNext()) 
+			while (nodes.MoveNext()) 
 			{
-				System.Object s = enum1.Current;
+				Object child = nodes.Current;
 	
-				if (s is nLeafNode)
+				if (child is nLeafNode)
 				{
-					nLeafNode leaf = (nLeafNode) s;
+					nLeafNode leaf = (nLeafNode) child;
 					String p_fullname = leaf.getAbsolutePath();
 					Console.WriteLine("Found queue " + p_fullname );
 					if(pattern)
@@ -138,13 +138,13 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 						}
 					}
 				}
-				else if (s is nRealmNode)
+				else if (child is nRealmNode)
 				{
-					searchNode((nRealmNode) s);
+					searchNode((nRealmNode) child);
 				}
-				else if (s is nContainer)
+				else if (child is nContainer)
 				{
-					nContainer conts = (nContainer) s;
+					nContainer conts = (nContainer) child;
 					searchNodes(conts.getNodes());
 				}
 			}
