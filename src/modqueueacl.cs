@@ -16,7 +16,7 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 	    private String name;
 	    private String host;
 	    private bool pattern;
-	    private bool factory;
+	    private bool prefix;
 
 	    private bool   canListAcl    =false;            
 	    private bool   canModifyAcl  =false;
@@ -123,7 +123,7 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 							setQueue(leaf);
 						}
 					}
-					else if(factory)
+					else if(prefix)
 					{
 						if(leaf.isQueue() == true && p_fullname.StartsWith(queueName))
 						{
@@ -288,7 +288,7 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 				if(queueName.EndsWith("%"))
 				{
 					queueName = queueName.Substring(0,queueName.Length-1);
-					factory = true;
+					prefix = true;
 				}
 			}
 		}
