@@ -358,7 +358,7 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 		private static void Main(String[] args)
 		{
 			new modqueueacl(args);
-			System.Environment.Exit(System.Environment.ExitCode);
+			Environment.Exit(Environment.ExitCode);
 		}
 
 
